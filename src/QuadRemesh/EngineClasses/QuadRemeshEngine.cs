@@ -1,5 +1,4 @@
 using Rhino.Display;
-using Rhino.FileIO;
 using Rhino;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Rhino.Commands;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino;
 using System;
 using System.Collections.Generic;
