@@ -76,6 +76,8 @@ namespace Rhino.Geometry
 
     public class Mesh : GeometryBase
     {
+        private const int MaximumFaceCount = 1 << 20;
+
         public Mesh()
         {
             Vertices = new MeshVertexList(this);
@@ -215,7 +217,8 @@ namespace Rhino.Geometry
         }
 
         // The host's remesher stands in here as this task: each pass splits every face into quads, until there are
-        // at least TargetQuadCount of them. The other parameters, the face blocks and the guide curves are not used.
+        // at least TargetQuadCount of them, or until another pass would pass MaximumFaceCount, which this machine's
+        // memory holds. The other parameters, the face blocks and the guide curves are not used.
         public Task<Mesh> QuadRemeshAsync(IEnumerable<int> faceBlocks, QuadRemeshParameters parameters, IEnumerable<Curve> guideCurves, IProgress<int> progress, CancellationToken cancelToken)
         {
             var input = DuplicateMesh();
@@ -228,7 +231,7 @@ namespace Rhino.Geometry
                     mesh = mesh.SplitIntoQuads();
                     progress?.Report(Math.Min(100, 100 * mesh.Faces.Count / Math.Max(1, parameters.TargetQuadCount)));
                 }
-                while (mesh.Faces.Count > 0 && mesh.Faces.Count < parameters.TargetQuadCount);
+                while (mesh.Faces.Count > 0 && mesh.Faces.Count < parameters.TargetQuadCount && mesh.Faces.Count * 4 <= MaximumFaceCount);
                 return mesh;
             }, cancelToken);
         }
