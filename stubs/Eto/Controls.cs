@@ -259,9 +259,11 @@ namespace Eto.Forms
 
         internal override bool IsInput => true;
 
+        private List<string> Items => (DataStore ?? Enumerable.Empty<object>()).Select(i => i.ToString()).ToList();
+
         internal override string Show()
         {
-            var items = (DataStore ?? Enumerable.Empty<object>()).Select(i => i.ToString()).ToList();
+            var items = Items;
             var selected = SelectedIndex >= 0 && SelectedIndex < items.Count ? items[SelectedIndex] : string.Empty;
             return $"{selected} {{{string.Join(", ", items.Select((item, index) => $"{index} {item}"))}}}";
         }
@@ -269,7 +271,7 @@ namespace Eto.Forms
         // Picks by index or by text
         internal override string Change(string value)
         {
-            var items = (DataStore ?? Enumerable.Empty<object>()).Select(i => i.ToString()).ToList();
+            var items = Items;
             var index = items.FindIndex(i => string.Equals(i, value, StringComparison.OrdinalIgnoreCase));
             if (index < 0 && (!int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out index) || index < 0 || index >= items.Count))
             {

@@ -62,6 +62,8 @@ namespace Rhino.Geometry
         public bool IsQuad => C != D;
 
         internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
+
+        internal MeshFace Remapped(Func<int, int> map) => new MeshFace(map(A), map(B), map(C), map(D));
     }
 
     public class AreaMassProperties
@@ -150,7 +152,7 @@ namespace Rhino.Geometry
         {
             var offset = Vertices.Count;
             Vertices.m_points.AddRange(other.Vertices.m_points);
-            Faces.m_faces.AddRange(other.Faces.m_faces.Select(f => new MeshFace(f.A + offset, f.B + offset, f.C + offset, f.D + offset)));
+            Faces.m_faces.AddRange(other.Faces.m_faces.Select(f => f.Remapped(i => i + offset)));
         }
 
         public bool Compact()
@@ -324,7 +326,7 @@ namespace Rhino.Geometry
                     }
                 }
             }
-            Faces.m_faces = Faces.m_faces.Select(f => new MeshFace(map[f.A], map[f.B], map[f.C], map[f.D])).ToList();
+            Faces.m_faces = Faces.m_faces.Select(f => f.Remapped(i => map[i])).ToList();
             Vertices.CullUnused();
         }
     }
@@ -392,7 +394,7 @@ namespace Rhino.Geometry.Collections
             var removed = Count - kept.Count;
             m_points = kept;
             m_mesh.Normals.m_normals = keptNormals;
-            faces.m_faces = faces.m_faces.Select(f => new MeshFace(map[f.A], map[f.B], map[f.C], map[f.D])).ToList();
+            faces.m_faces = faces.m_faces.Select(f => f.Remapped(i => map[i])).ToList();
             return removed;
         }
     }
