@@ -13,14 +13,18 @@ namespace QuadRemesh.Tests
     // This side of the outside engine, which runs only behind its licence code and is not here
     public class EngineTests
     {
-        [Fact]
-        public void AnExomeshFileReadsBackAndIsRemoved()
+        // The reader skips the blocs it doesn't read, such as the texture coordinates, by their size
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AnExomeshFileReadsBackAndIsRemoved(bool textureCoordinates)
         {
             // A grid of 3 x 2 cells: a row of quads in one group, a row of triangles in the other
             var mesh = new Mesh();
             for (var i = 0; i < 12; i++)
             {
                 mesh.Vertices.Add(i % 4, i / 4, i % 4 * (i / 4));
+                mesh.TextureCoordinates.Add(i % 4 / 3f, i / 4 / 2f);
             }
             for (var x = 0; x < 3; x++)
             {
@@ -33,7 +37,7 @@ namespace QuadRemesh.Tests
             }
             var fio = new QuadRemesherFileIo();
 
-            fio.WriteExomeshFile(mesh, new List<int> { 0, 3, 9 }, false, false, null, null, fio.TempOutputFilePath);
+            fio.WriteExomeshFile(mesh, new List<int> { 0, 3, 9 }, false, textureCoordinates, null, null, fio.TempOutputFilePath);
             var read = fio.GetSolverenQuadMeshFromDisk();
 
             Assert.Equal(Enumerable.Range(0, 12).Select(i => mesh.Vertices[i]), Enumerable.Range(0, read.Vertices.Count).Select(i => read.Vertices[i]));

@@ -347,7 +347,7 @@ namespace QuadRemesh.EngineClasses
                 // -- Texture Coordinates positions
                 if (exportTextureCoordinates)
                 {
-                    WriteBlocHeader(bw, 151, (int)vertexCount * 6, (int)vertexCount);
+                    WriteBlocHeader(bw, 151, (int)vertexCount * 2 * sizeof(float), (int)vertexCount);
                     for (int vertexIndex = 0; vertexIndex < vertexCount; vertexIndex++)
                     {
                         Point2f uv = mesh.TextureCoordinates[vertexIndex];
@@ -413,6 +413,7 @@ namespace QuadRemesh.EngineClasses
             {
                 if (bw != null) { bw.Close(); }
                 if (fs != null) { fs.Close(); }
+                throw;
             }
         }
 

@@ -59,6 +59,12 @@ namespace Rhino.Geometry
 
     public struct Point2f
     {
+        public Point2f(float x, float y)
+        {
+            X = x;
+            Y = y;
+        }
+
         public float X { get; }
         public float Y { get; }
     }

@@ -480,6 +480,12 @@ namespace Rhino.Geometry.Collections
         public int Count => m_coordinates.Count;
 
         public Point2f this[int index] => m_coordinates[index];
+
+        public int Add(float s, float t)
+        {
+            m_coordinates.Add(new Point2f(s, t));
+            return m_coordinates.Count - 1;
+        }
     }
 
     public class MeshTopologyEdgeList
