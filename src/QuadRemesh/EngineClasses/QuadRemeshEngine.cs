@@ -134,8 +134,9 @@ namespace QuadRemesh.EngineClasses
 
                 return xqMesh;
             }
-            catch
+            catch (Exception ex)
             {
+                RhinoApp.WriteLine(ex.Message);
                 return null;
             }
         }
@@ -223,7 +224,7 @@ namespace QuadRemesh.EngineClasses
             }
             catch
             {
-                return 0;
+                return -1;
             }
         }
 
