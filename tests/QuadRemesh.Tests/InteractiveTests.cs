@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text.RegularExpressions;
 using QuadRemesh.UI;
@@ -75,6 +76,13 @@ namespace QuadRemesh.Tests
             vm.TargetQuadCount = 1000;
             vm.Preview = true;
             Assert.NotEqual(first, vm.FaceCount);
+
+            // Refitting moves a vertex onto the input only where the input is near
+            vm.Preview = false;
+            vm.RefitMeshResult = true;
+            vm.ApplyButtonClick();
+            var box = ((Mesh)doc.Objects.Last().Geometry).GetBoundingBox(true);
+            Assert.Equal(new[] { 0.0, 0, 0, 10, 10, 10 }, new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z }.Select(v => Math.Round(v, 3)));
             vm.DialogCancelled();
         }
     }

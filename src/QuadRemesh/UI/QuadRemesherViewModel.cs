@@ -1099,8 +1099,10 @@ namespace QuadRemesh.UI
             for (var i = 0; i < outputMesh.Vertices.Count; i++)
             {
                 var quad_mesh_vertex_point = outputMesh.Vertices[i];
-                inputMesh.ClosestPoint(new Point3d(quad_mesh_vertex_point), out var closest_point, threshold_distance);
-                outputMesh.Vertices.SetVertex(i, closest_point);
+                if (inputMesh.ClosestPoint(new Point3d(quad_mesh_vertex_point), out var closest_point, threshold_distance) >= 0)
+                {
+                    outputMesh.Vertices.SetVertex(i, closest_point);
+                }
             }
         }
 
