@@ -685,6 +685,8 @@ namespace QuadRemesh.UI
         /// <returns></returns>
         private async Task<Mesh> CreateQuadMesh(RhinoObject ro, bool preview)
         {
+            // The guide curves are moved for the remeshing as copies, so that they stay where they are when it fails
+            var guide_curves = m_nurbs_curves;
             try
             {
                 var dc = new QuadRemeshPreviewDisplayConduit
@@ -719,6 +721,7 @@ namespace QuadRemesh.UI
                     var xform = Transform.PlaneToPlane(Document.Views.ActiveView.ActiveViewport.ConstructionPlane(), Plane.WorldXY);
 
                     input_mesh.Transform(xform);
+                    m_nurbs_curves = guide_curves.Select(c => c.ToNurbsCurve()).ToList();
                     TransformGuideCurves(xform);
 
                     // center the mesh before remeshing
@@ -896,9 +899,14 @@ namespace QuadRemesh.UI
                 }
                 return quad_mesh;
             }
-            catch
+            catch (Exception ex)
             {
+                RhinoApp.WriteLine(Localization.LocalizeString("Quad Remesh failed to create a mesh.", 60) + " " + ex.Message);
                 return null;
+            }
+            finally
+            {
+                m_nurbs_curves = guide_curves;
             }
 
         }
