@@ -111,6 +111,17 @@ namespace QuadRemesh.UI
             RhinoApp.Idle += RhinoApp_Idle;
          }
 
+        /// <summary>
+        /// Once the options are applied or cancelled, the view model stops following the document's selection.
+        /// </summary>
+        private void RemoveDocumentEventHandlers()
+        {
+            RhinoDoc.SelectObjects -= RhinoDoc_SelectObjects;
+            RhinoDoc.DeselectAllObjects -= RhinoDoc_DeselectAllObjects;
+            RhinoDoc.DeselectObjects -= RhinoDoc_DeselectObjects;
+            RhinoApp.Idle -= RhinoApp_Idle;
+        }
+
         private void RhinoDoc_DeselectObjects(object sender, RhinoObjectSelectionEventArgs e)
         {
             RhinoApp.Idle += RhinoApp_Idle;
@@ -397,6 +408,7 @@ namespace QuadRemesh.UI
         #region UI Events
         public void ApplyButtonClick()
         {
+            RemoveDocumentEventHandlers();
             HideObjects(false);
             // begin undo record
             var undo_record_serial_number = Document.BeginUndoRecord(Localization.LocalizeString("QuadRemesh", 1));
@@ -446,7 +458,7 @@ namespace QuadRemesh.UI
 
                     if (attributes != null)
                     {
-                        if (SelectedObjects.First()?.ReferenceModelSerialNumber != 0)
+                        if (SelectedObjects.First(c => c.Id == conduit.Id).ReferenceModelSerialNumber != 0)
                         {
                             attributes.LayerIndex = Document.Layers.CurrentLayerIndex;
                         }
@@ -469,6 +481,7 @@ namespace QuadRemesh.UI
                     }
                 }
             }
+            RhinoApp.EscapeKeyPressed -= RhinoApp_EscapeKeyPressed;
 
             if (DeleteInputObjects)
             {
@@ -625,7 +638,7 @@ namespace QuadRemesh.UI
                 var curve = new QuadRemeshCurve();
                 var new_curve_points = new List<Point3f>();
                 // Create the curve point sample.
-                for (var t = 0; t <= 500; t++)
+                for (var t = 0; t <= 100; t++)
                 {
                     var normalized_curve_length_param = 0.01 * t; // was using startparam as a double.
                     var new_point = guide_curve.PointAtNormalizedLength(normalized_curve_length_param);
@@ -644,6 +657,7 @@ namespace QuadRemesh.UI
 
         public void DialogCancelled()
         {
+            RemoveDocumentEventHandlers();
             // Stop any async threads
             CancelToken.Cancel();
             // Show hidden objects
@@ -1460,6 +1474,7 @@ namespace QuadRemesh.UI
                 }
 
             }
+            RhinoApp.EscapeKeyPressed -= RhinoApp_EscapeKeyPressed;
             RaisePropertyChanged(nameof(FaceCount));
             RhinoApp.CommandPrompt = m_select_remesh_options;
 
