@@ -40,8 +40,7 @@ namespace QuadRemesh
       // interactive or scripted (default is interactive)
       if (mode != RunMode.Scripted)
       {
-        InteractiveMode(doc);
-        return Result.Success;
+        return InteractiveMode(doc);
       }
 
       return ScriptedMode(doc);
@@ -194,7 +193,7 @@ namespace QuadRemesh
       // Set settings values
       freeSettings.TargetQuadCount = gi_TargetQuadCount.CurrentValue;
       freeSettings.AdaptiveQuadCount = gt_AdaptiveQuadCount.CurrentValue;
-      freeSettings.DetectHardEdges = gt_DetectHardEdges.CurrentValue;
+      settings.DetectHardEdges = gt_DetectHardEdges.CurrentValue;
       freeSettings.AdaptiveSize = gi_AdaptiveSize.CurrentValue;
       freeSettings.UseIndexedNormals = gt_UseIndexedNormals.CurrentValue;
       freeSettings.UseBrepFacesMode = face_option;

@@ -86,11 +86,12 @@ namespace QuadRemesh.Tests
         public void ASecondRunStartsFromTheSavedOptions()
         {
             var doc = Program.Open(new[] { Host.Box() });
-            var output = Host.Run(doc, "-QuadRemesh", "TargetQuadCount=300\nToSubD=On\n\n-QuadRemesh\n");
+            var output = Host.Run(doc, "-QuadRemesh", "TargetQuadCount=300\nToSubD=On\nDetectEdges=Off\n\n-QuadRemesh\n");
 
             var last = Regex.Matches(output, @"Choose re-meshing option \((.*)\)").Last().Groups[1].Value;
             Assert.Contains("TargetQuadCount=300 ", last);
             Assert.Contains("ToSubD=On ", last);
+            Assert.Contains("DetectEdges=Off ", last);
         }
     }
 }
