@@ -38,7 +38,7 @@ namespace QuadRemesh.Tests
             var fio = new QuadRemesherFileIo();
 
             fio.WriteExomeshFile(mesh, new List<int> { 0, 3, 9 }, false, textureCoordinates, null, null, fio.TempOutputFilePath);
-            var read = fio.GetSolverenQuadMeshFromDisk();
+            var read = fio.GetQuadMeshFromDisk();
 
             Assert.Equal(Enumerable.Range(0, 12).Select(i => mesh.Vertices[i]), Enumerable.Range(0, read.Vertices.Count).Select(i => read.Vertices[i]));
             Assert.Equal(Enumerable.Range(0, 9).Select(i => mesh.Faces[i]), Enumerable.Range(0, read.Faces.Count).Select(i => read.Faces[i]));

@@ -29,12 +29,10 @@ namespace QuadRemesh.EngineClasses
 
             List<int> singleFaceBlocks = new List<int>() { 0 };
 
-            Task<Mesh> taskXQMesh = Task.Run(() =>
+            return Task.Run(() =>
             {
                 return QuadRemeshAsync(inputMesh, singleFaceBlocks, settings, new QuadRemeshCurve[0], progress, cts);
             }, cts.Token);
-
-            return taskXQMesh;
         }
 
         public Task<Mesh> QuadRemeshMesh(Rhino.Geometry.Mesh inputMesh, List<int> singleFaceBlocks, QuadRemeshSettings settings, QuadRemeshCurve[] guideCurves, IProgress<int> progress, CancellationTokenSource cts)
@@ -48,12 +46,10 @@ namespace QuadRemesh.EngineClasses
                 singleFaceBlocks = new List<int>() { 0 };
             }
 
-            Task<Mesh> taskXQMesh = Task.Run(() =>
+            return Task.Run(() =>
             {
                 return QuadRemeshAsync(inputMesh, singleFaceBlocks, settings, guideCurves, progress, cts);
             }, cts.Token);
-
-            return taskXQMesh;
         }
 
         private Mesh QuadRemeshAsync(Mesh inputMesh, List<int> inputMeshFaceBlocs, QuadRemeshSettings remeshSettings, QuadRemeshCurve[] guideCurves, IProgress<int> progress, CancellationTokenSource cts)
@@ -130,9 +126,7 @@ namespace QuadRemesh.EngineClasses
                     return null;
                 }
 
-                Mesh xqMesh = fio.GetSolverenQuadMeshFromDisk();
-
-                return xqMesh;
+                return fio.GetQuadMeshFromDisk();
             }
             catch (Exception ex)
             {

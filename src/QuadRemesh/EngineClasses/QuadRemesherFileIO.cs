@@ -123,7 +123,7 @@ namespace QuadRemesh.EngineClasses
                                 {
                                     for (int i = cornersStart; i < cornersEnd; i++)
                                     {
-                                        int vertId = (int)br.ReadUInt32();
+                                        br.ReadUInt32();
                                     }
                                 }
                             }
@@ -252,7 +252,6 @@ namespace QuadRemesh.EngineClasses
                     }
                     else
                     {
-                        face = mesh.Faces[faceIndex];
                         if (face.IsTriangle)
                         {
                             cornerCount += 3;
@@ -260,17 +259,17 @@ namespace QuadRemesh.EngineClasses
                     }
                 }
 
-                uint colorCoordCount = (uint)mesh.TextureCoordinates.Count;
+                uint uvCoordCount = (uint)mesh.TextureCoordinates.Count;
                 uint normalCoordCount = (uint)mesh.Normals.Count;
-                uint uvCoordCount = 0;
+                uint colorCoordCount = 0;
 
                 bw.Write(vertexCount);
                 bw.Write(faceCount);
                 bw.Write(cornerCount);
 
-                bw.Write(colorCoordCount);
-                bw.Write(normalCoordCount);
                 bw.Write(uvCoordCount);
+                bw.Write(normalCoordCount);
+                bw.Write(colorCoordCount);
 
                 // vertex region
                 WriteBlocHeader(bw, 100, (int)(vertexCount * 3 * sizeof(float)), (int)vertexCount);
@@ -297,7 +296,6 @@ namespace QuadRemesh.EngineClasses
                     }
                     else
                     {
-                        face = mesh.Faces[faceIndex];
                         if (face.IsTriangle)
                         {
                             cornerIndex += 3;
@@ -321,7 +319,6 @@ namespace QuadRemesh.EngineClasses
                     }
                     else
                     {
-                        face = mesh.Faces[faceIndex];
                         if (face.IsTriangle)
                         {
                             bw.Write(mesh.Faces[faceIndex].A);
@@ -395,14 +392,14 @@ namespace QuadRemesh.EngineClasses
                         WriteBlocHeader(bw, 301, 0, pointCount);
                         bw.Write((UInt32)1); // type = single control point
                         bw.Write((UInt32)curve.CurveType);
-                        bw.Write((Single)curve.CurveStrength);
-                        bw.Write((Single)0.0f);
+                        bw.Write(curve.CurveStrength);
+                        bw.Write(0.0f);
                         for (int ptIndex = 0; ptIndex < pointCount; ptIndex++)
                         {
                             Point3f point = curve.CurvePoints[ptIndex];
-                            bw.Write((float)point.X);
-                            bw.Write((float)point.Y);
-                            bw.Write((float)point.Z);
+                            bw.Write(point.X);
+                            bw.Write(point.Y);
+                            bw.Write(point.Z);
                         }
                     }
                 }
@@ -466,8 +463,7 @@ namespace QuadRemesh.EngineClasses
                 txtWriter.WriteLine("AutoDetectHardEdges=" + remeshSettings.DetectHardEdges.ToString());
                 txtWriter.WriteLine("UseIndexedNormals=" + remeshSettings.UseIndexedNormals.ToString());
                 txtWriter.WriteLine(string.Format("FreezeBorders={0}", remeshSettings.FreezeBorders));
-                int polygroupsModeXQ = remeshSettings.UseBrepFacesMode;
-                switch(polygroupsModeXQ)
+                switch(remeshSettings.UseBrepFacesMode)
                 {
                     case 0:
                     txtWriter.WriteLine("UsePolygonGroups=0");
@@ -498,7 +494,7 @@ namespace QuadRemesh.EngineClasses
             return true;
         }
 
-        public Mesh GetSolverenQuadMeshFromDisk()
+        public Mesh GetQuadMeshFromDisk()
         {
             // If file doesn't exist, return null
             if (!File.Exists(TempOutputFilePath))
