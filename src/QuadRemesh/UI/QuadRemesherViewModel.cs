@@ -34,8 +34,8 @@ namespace QuadRemesh.UI
         private bool m_generating_preview = false;
         private readonly string m_select_remesh_options = Localization.LocalizeString("Select quad mesh options", 42);
         private bool m_use_rhinocommon_remeshing = true;
-        private readonly string m_facecount = Localization.LocalizeString("Face Count: ", 43);
-        private readonly string m_edge_length = Localization.LocalizeString("Average Edge: ", 44);
+        private readonly string m_face_count_label = Localization.LocalizeString("Face Count: ", 43);
+        private readonly string m_average_edge_label = Localization.LocalizeString("Average Edge: ", 44);
 
         private bool m_convert_to_sub_d;
 
@@ -336,12 +336,12 @@ namespace QuadRemesh.UI
         }
         public string FaceCount
         {
-            get => SelectedObjectCount <= 1 ? $"{m_facecount} {m_face_count}" : $"{m_facecount} {m_varies}";
+            get => SelectedObjectCount <= 1 ? $"{m_face_count_label} {m_face_count}" : $"{m_face_count_label} {m_varies}";
             private set { SetProperty(value, ref m_face_count); }
         }
          public string AverageEdgeLength
         {
-            get => SelectedObjectCount <= 1 ? $"{m_edge_length} {m_average_edge_length}" : $"{m_edge_length} {m_varies}";
+            get => SelectedObjectCount <= 1 ? $"{m_average_edge_label} {m_average_edge_length}" : $"{m_average_edge_label} {m_varies}";
             private set { SetProperty(value, ref m_average_edge_length); }
         }
        public bool SubDCrease
@@ -524,17 +524,17 @@ namespace QuadRemesh.UI
         /// This adds quad mesh to document. It also returns the guids of the objects
         /// so that the initial objects can be deleted if the delete inputs button is checked.
         /// </summary>
-        /// <param name="m"></param>
+        /// <param name="conduit"></param>
         /// <param name="attributes"></param>
         /// <param name="list_guids"></param>
-        private void AddQuadMeshToDocument(QuadRemeshPreviewDisplayConduit m, ObjectAttributes attributes, ref List<Guid> list_guids)
+        private void AddQuadMeshToDocument(QuadRemeshPreviewDisplayConduit conduit, ObjectAttributes attributes, ref List<Guid> list_guids)
         {
             if (m_average_edge_length == string.Empty || m_average_edge_length == "0")
             {
-                GetAverageEdgeLength(m.DisplayMesh);
+                GetAverageEdgeLength(conduit.DisplayMesh);
             }
-            RhinoApp.WriteLine(string.Format(Localization.LocalizeString("Created 1 re-meshed object - average edge length {0}, {1} faces and {2} vertices", 54), m_average_edge_length, m.DisplayMesh?.Faces.Count, m.DisplayMesh?.Vertices.Count));
-            var id = Document.Objects.AddMesh(m.DisplayMesh, attributes);
+            RhinoApp.WriteLine(string.Format(Localization.LocalizeString("Created 1 re-meshed object - average edge length {0}, {1} faces and {2} vertices", 54), m_average_edge_length, conduit.DisplayMesh?.Faces.Count, conduit.DisplayMesh?.Vertices.Count));
+            var id = Document.Objects.AddMesh(conduit.DisplayMesh, attributes);
             list_guids.Add(id);
         }
 
@@ -670,7 +670,7 @@ namespace QuadRemesh.UI
         private void ResetUiValuesClick()
         {
             EngineSettings = new QuadRemeshSettings();
-            TargetQuadCount = 2000;
+            TargetQuadCount = EngineSettings.TargetQuadCount;
             AdaptiveSize = EngineSettings.AdaptiveSize;
             AdaptiveQuadCount = EngineSettings.AdaptiveQuadCount;
             EnableTargetQuadCount = true;
@@ -739,10 +739,10 @@ namespace QuadRemesh.UI
                     TransformGuideCurves(xform);
 
                     // center the mesh before remeshing
-                    var temp_mesh_center_point = input_mesh.GetBoundingBox(true);
-                    if (temp_mesh_center_point.IsValid)
+                    var mesh_bounding_box = input_mesh.GetBoundingBox(true);
+                    if (mesh_bounding_box.IsValid)
                     {
-                        var translationVector3D = Point3d.Subtract(Point3d.Origin, temp_mesh_center_point.Center);
+                        var translationVector3D = Point3d.Subtract(Point3d.Origin, mesh_bounding_box.Center);
                         input_mesh.Translate(translationVector3D);
                         TranslateGuideCurves(translationVector3D);
                     }
@@ -775,9 +775,9 @@ namespace QuadRemesh.UI
                     }
                     else
                     {
-                        var rhine_common_remeshing_params = GetParameters(ref input_mesh);
+                        var rhino_common_remeshing_params = GetParameters(ref input_mesh);
 
-                        var quad_remesh = input_mesh.QuadRemeshAsync(faceStarts, rhine_common_remeshing_params, m_nurbs_curves, progressReporter, CancelToken.Token);
+                        var quad_remesh = input_mesh.QuadRemeshAsync(faceStarts, rhino_common_remeshing_params, m_nurbs_curves, progressReporter, CancelToken.Token);
                         var r = getter.Wait(quad_remesh, Document);
 
                         // Hide the progress bar
@@ -817,9 +817,9 @@ namespace QuadRemesh.UI
                     // transformed to a world-like location for the remeshing, so we return them to
                     // the current construction plane because that is where
                     // the user initally applied the command. We also restore the mesh to it's original location.
-                    if (temp_mesh_center_point.IsValid)
+                    if (mesh_bounding_box.IsValid)
                     {
-                        var translation_v3d = Point3d.Subtract(temp_mesh_center_point.Center, Point3d.Origin);
+                        var translation_v3d = Point3d.Subtract(mesh_bounding_box.Center, Point3d.Origin);
                         quad_mesh.Translate(translation_v3d);
                         input_mesh.Translate(translation_v3d);
                         TranslateGuideCurves(translation_v3d);
@@ -972,9 +972,8 @@ namespace QuadRemesh.UI
             if (EngineSettings.UseTargetEdgeLength)
             {
                 var faceAmp = AreaMassProperties.Compute(inputMesh);
-                var edgelength = EngineSettings.TargetEdgeLength * EngineSettings.TargetEdgeLength;
-                var temp = Math.Round(faceAmp.Area / edgelength, 0);
-                remesh_params.TargetQuadCount = Convert.ToInt32(temp);
+                var targetElementArea = EngineSettings.TargetEdgeLength * EngineSettings.TargetEdgeLength;
+                remesh_params.TargetQuadCount = Convert.ToInt32(Math.Round(faceAmp.Area / targetElementArea, 0));
                 remesh_params.AdaptiveSize = 0;
                 remesh_params.AdaptiveQuadCount = false;
             }
@@ -1201,15 +1200,14 @@ namespace QuadRemesh.UI
                 return;
             }
             var topEdges = mesh.TopologyEdges;
-            var midPointLengths = new List<double>();
+            var edgeLengths = new List<double>();
             for (var j = 0; j < topEdges.Count; j++)
             {
                 var line = topEdges.EdgeLine(j);
-                var l = line.Length;
-                midPointLengths.Add(l);
+                edgeLengths.Add(line.Length);
             }
 
-            var final_avg_edge_length = Math.Round(midPointLengths.Average(), this.ModelDistanceDisplayPrecision);
+            var final_avg_edge_length = Math.Round(edgeLengths.Average(), this.ModelDistanceDisplayPrecision);
 
             var avgEdgeLengthAsString = final_avg_edge_length.ToString(CultureInfo.InvariantCulture);
             m_average_edge_length = avgEdgeLengthAsString + " " + Localization.UnitSystemName(Document.ModelUnitSystem, false, true, true);
@@ -1277,8 +1275,7 @@ namespace QuadRemesh.UI
         {
             get
             {
-                var doc = RhinoDoc.FromRuntimeSerialNumber(DocumentRuntimeSerialNumber);
-                return doc;
+                return RhinoDoc.FromRuntimeSerialNumber(DocumentRuntimeSerialNumber);
             }
         }
 
