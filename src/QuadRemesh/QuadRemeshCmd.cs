@@ -91,39 +91,39 @@ namespace QuadRemesh
 
     private Result ScriptedMode(RhinoDoc doc)
     {
-      var settings = new QuadRemesherViewModel(doc) { PersistentSettings = Settings };
-      var freeSettings = settings.EngineSettings;
-      if (!settings.EngineSettings.UseTargetEdgeLength) settings.EngineSettings.TargetEdgeLength = 0.0;
+      var viewModel = new QuadRemesherViewModel(doc) { PersistentSettings = Settings };
+      var engineSettings = viewModel.EngineSettings;
+      if (!viewModel.EngineSettings.UseTargetEdgeLength) viewModel.EngineSettings.TargetEdgeLength = 0.0;
 
       var off = Localization.LocalizeCommandOptionValue("Off",4);
       var on = Localization.LocalizeCommandOptionValue("On",5);
 
       // Turn on setup for commandline prompt
-      var gi_TargetQuadCount = new OptionInteger(freeSettings.TargetQuadCount);
-      var gi_AdaptiveSize = new OptionDouble(freeSettings.AdaptiveSize, 1.0, 100.0);
-      var gt_AdaptiveQuadCount = new OptionToggle(freeSettings.AdaptiveQuadCount, off, on);
+      var gi_TargetQuadCount = new OptionInteger(engineSettings.TargetQuadCount);
+      var gd_AdaptiveSize = new OptionDouble(engineSettings.AdaptiveSize, 1.0, 100.0);
+      var gt_AdaptiveQuadCount = new OptionToggle(engineSettings.AdaptiveQuadCount, off, on);
       
       // target edge length off
-      var gd_TargetEdgeLength = new OptionDouble(freeSettings.TargetEdgeLength, 0, Double.MaxValue);
-      var gt_DetectHardEdges = new OptionToggle(freeSettings.DetectHardEdges, off, on);
-      var gt_UseIndexedNormals = new OptionToggle(freeSettings.UseIndexedNormals, off, on);
-      var gt_ToSubDNurbs = new OptionToggle(settings.ConvertToSubD, off, on);
-      var gt_SubDCrease = new OptionToggle(settings.SubDCrease, off, on);
-      var gt_SubDCreaseCorners = new OptionToggle(settings.SubDCreaseCorners, off, on);
-      var gt_InterpolateSubD = new OptionToggle(settings.InterpolateSubD, off, on);
+      var gd_TargetEdgeLength = new OptionDouble(engineSettings.TargetEdgeLength, 0, Double.MaxValue);
+      var gt_DetectHardEdges = new OptionToggle(engineSettings.DetectHardEdges, off, on);
+      var gt_UseIndexedNormals = new OptionToggle(engineSettings.UseIndexedNormals, off, on);
+      var gt_ToSubD = new OptionToggle(viewModel.ConvertToSubD, off, on);
+      var gt_SubDCrease = new OptionToggle(viewModel.SubDCrease, off, on);
+      var gt_SubDCreaseCorners = new OptionToggle(viewModel.SubDCreaseCorners, off, on);
+      var gt_InterpolateSubD = new OptionToggle(viewModel.InterpolateSubD, off, on);
 
       //Surface face handling
       var surface_face_handling = new[] { Localization.LocalizeCommandOptionValue("None",6), Localization.LocalizeCommandOptionValue("Smart",7), Localization.LocalizeCommandOptionValue("Strict",8) };
-      int face_option = freeSettings.UseBrepFacesMode;
+      int face_option = engineSettings.UseBrepFacesMode;
 
       // Symmetry toggles start from the current settings
-      bool tempX = freeSettings.SymmetryAxis.Contains("X");
-      bool tempY = freeSettings.SymmetryAxis.Contains("Y");
-      bool tempZ = freeSettings.SymmetryAxis.Contains("Z");
+      bool symmetryX = engineSettings.SymmetryAxis.Contains("X");
+      bool symmetryY = engineSettings.SymmetryAxis.Contains("Y");
+      bool symmetryZ = engineSettings.SymmetryAxis.Contains("Z");
 
-      var gt_tempx_off = new OptionToggle(tempX, off, on);
-      var gt_tempy_off = new OptionToggle(tempY, off, on);
-      var gt_tempz_off = new OptionToggle(tempZ, off, on);
+      var gt_SymmetryX = new OptionToggle(symmetryX, off, on);
+      var gt_SymmetryY = new OptionToggle(symmetryY, off, on);
+      var gt_SymmetryZ = new OptionToggle(symmetryZ, off, on);
 
       // Deselect curves in the current selection
       var objects = doc.Objects.GetSelectedObjects(false, false).ToArray();
@@ -152,17 +152,17 @@ namespace QuadRemesh
       go1.SetCommandPrompt(Localization.LocalizeString("Choose re-meshing option",10));
 
       go1.AddOptionInteger(Localization.LocalizeCommandOptionName("TargetQuadCount",11), ref gi_TargetQuadCount);
-      go1.AddOptionDouble(Localization.LocalizeCommandOptionName("AdaptiveSize", 12), ref gi_AdaptiveSize);
+      go1.AddOptionDouble(Localization.LocalizeCommandOptionName("AdaptiveSize", 12), ref gd_AdaptiveSize);
       go1.AddOptionToggle(Localization.LocalizeCommandOptionName("AdaptQuadCount",13), ref gt_AdaptiveQuadCount);
 
       go1.AddOptionDouble(Localization.LocalizeCommandOptionName("TargetEdgeLength",14), ref gd_TargetEdgeLength);
 
       go1.AddOptionToggle(Localization.LocalizeCommandOptionName("DetectEdges", 15), ref gt_DetectHardEdges);
       go1.AddOptionList(Localization.LocalizeCommandOptionName("SurfaceFaceMode",16), surface_face_handling, face_option);
-      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("Symmetry_X",17), ref gt_tempx_off);
-      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("Symmetry_Y",18), ref gt_tempy_off);
-      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("Symmetry_Z",19), ref gt_tempz_off);
-      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("ToSubD", 21), ref gt_ToSubDNurbs);
+      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("Symmetry_X",17), ref gt_SymmetryX);
+      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("Symmetry_Y",18), ref gt_SymmetryY);
+      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("Symmetry_Z",19), ref gt_SymmetryZ);
+      go1.AddOptionToggle(Localization.LocalizeCommandOptionName("ToSubD", 21), ref gt_ToSubD);
       go1.AddOptionToggle(Localization.LocalizeCommandOptionName("SubDCreases", 22), ref gt_SubDCrease);
       go1.AddOptionToggle(Localization.LocalizeCommandOptionName("SubDCorners", 71), ref gt_SubDCreaseCorners);
       go1.AddOptionToggle(Localization.LocalizeCommandOptionName("InterpSubD", 72), ref gt_InterpolateSubD);
@@ -181,7 +181,7 @@ namespace QuadRemesh
 
         if (go1.OptionIndex() == 4)
         {
-          settings.EngineSettings.UseTargetEdgeLength = gd_TargetEdgeLength.CurrentValue > 0.0;
+          viewModel.EngineSettings.UseTargetEdgeLength = gd_TargetEdgeLength.CurrentValue > 0.0;
         }
       }
       
@@ -191,30 +191,30 @@ namespace QuadRemesh
       }
       
       // Set settings values
-      freeSettings.TargetQuadCount = gi_TargetQuadCount.CurrentValue;
-      freeSettings.AdaptiveQuadCount = gt_AdaptiveQuadCount.CurrentValue;
-      settings.DetectHardEdges = gt_DetectHardEdges.CurrentValue;
-      freeSettings.AdaptiveSize = gi_AdaptiveSize.CurrentValue;
-      freeSettings.UseIndexedNormals = gt_UseIndexedNormals.CurrentValue;
-      freeSettings.UseBrepFacesMode = face_option;
+      engineSettings.TargetQuadCount = gi_TargetQuadCount.CurrentValue;
+      engineSettings.AdaptiveQuadCount = gt_AdaptiveQuadCount.CurrentValue;
+      viewModel.DetectHardEdges = gt_DetectHardEdges.CurrentValue;
+      engineSettings.AdaptiveSize = gd_AdaptiveSize.CurrentValue;
+      engineSettings.UseIndexedNormals = gt_UseIndexedNormals.CurrentValue;
+      engineSettings.UseBrepFacesMode = face_option;
 
-      settings.SymmetryX = gt_tempx_off.CurrentValue;
-      settings.SymmetryY = gt_tempy_off.CurrentValue;
-      settings.SymmetryZ = gt_tempz_off.CurrentValue;
+      viewModel.SymmetryX = gt_SymmetryX.CurrentValue;
+      viewModel.SymmetryY = gt_SymmetryY.CurrentValue;
+      viewModel.SymmetryZ = gt_SymmetryZ.CurrentValue;
 
-      settings.TargetEdgeLength = gd_TargetEdgeLength.CurrentValue;
-      settings.EnableTargetQuadCount = settings.TargetEdgeLength == 0;
-      settings.EnableTargetEdgeLength = !settings.EnableTargetQuadCount;
+      viewModel.TargetEdgeLength = gd_TargetEdgeLength.CurrentValue;
+      viewModel.EnableTargetQuadCount = viewModel.TargetEdgeLength == 0;
+      viewModel.EnableTargetEdgeLength = !viewModel.EnableTargetQuadCount;
 
-      settings.ConvertToSubD = gt_ToSubDNurbs.CurrentValue;
-      settings.SubDCrease = gt_SubDCrease.CurrentValue;
-      settings.SubDCreaseCorners = gt_SubDCreaseCorners.CurrentValue;
-      settings.InterpolateSubD = gt_InterpolateSubD.CurrentValue;
+      viewModel.ConvertToSubD = gt_ToSubD.CurrentValue;
+      viewModel.SubDCrease = gt_SubDCrease.CurrentValue;
+      viewModel.SubDCreaseCorners = gt_SubDCreaseCorners.CurrentValue;
+      viewModel.InterpolateSubD = gt_InterpolateSubD.CurrentValue;
 
 
-      settings.SetSelectedObjects(go.Objects().Select(c => c.Object()).ToList());
+      viewModel.SetSelectedObjects(go.Objects().Select(c => c.Object()).ToList());
 
-      settings.ApplyButtonClick();
+      viewModel.ApplyButtonClick();
 
 
       return Result.Success;
