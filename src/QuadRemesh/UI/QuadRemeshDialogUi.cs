@@ -43,9 +43,9 @@ namespace QuadRemesh.UI
     {
       var table = new TableLayout {Padding = new Padding(10)};
       table.Rows.Add(new TableRow(new TableCell(WideControlTable())));
-      table.Rows.Add(new LabelSeparator() as Control);
+      table.Rows.Add(new LabelSeparator());
       table.Rows.Add(new TableRow(new TableCell(CheckBoxControlTable())));
-      table.Rows.Add(new LabelSeparator() as Control);
+      table.Rows.Add(new LabelSeparator());
       table.Rows.Add(new TableRow(new TableCell(PreviewInfoTable())));
       return table;
     }
@@ -98,7 +98,7 @@ namespace QuadRemesh.UI
         .BindDataContext((NumericUpDownWithUnitParsing c) => c.Enabled,
           (QuadRemesherViewModel m) => m.EnableTargetQuadCount);
 
-      var checkBoxAdaptiveSize = new CheckBox()
+      var checkBoxAdaptiveQuadCount = new CheckBox()
         .BindDataContext((CheckBox c) => c.Checked, (QuadRemesherViewModel m) => m.AdaptiveQuadCount)
         .BindDataContext((CheckBox c) => c.Enabled, (QuadRemesherViewModel m) => m.EnableTargetQuadCount);
 
@@ -158,7 +158,7 @@ namespace QuadRemesh.UI
 
       layout.Rows.Add(new TableRow(
         new TableCell(new Label {Text = Localization.LocalizeString("Adaptive Quad Count:", 30)}, false),
-        new TableCell(checkBoxAdaptiveSize,
+        new TableCell(checkBoxAdaptiveQuadCount,
           false)));
 
       TableLayout layoutSym = new TableLayout()
@@ -213,7 +213,7 @@ namespace QuadRemesh.UI
       var checkBoxSubD = new CheckBox {Text = Localization.LocalizeString("Convert to SubD", 36)}
         .BindDataContext((CheckBox c) => c.Checked, (QuadRemesherViewModel m) => m.ConvertToSubD);
 
-      var checkBoxSubDMesh = new CheckBox {Text = Localization.LocalizeString("Interpolate SubD", 37)}
+      var checkBoxInterpolateSubD = new CheckBox {Text = Localization.LocalizeString("Interpolate SubD", 37)}
         .BindDataContext((CheckBox c) => c.Checked, (QuadRemesherViewModel m) => m.InterpolateSubD)
         .BindDataContext((CheckBox c) => c.Enabled, (QuadRemesherViewModel m) => m.ConvertToSubD);
 
@@ -231,7 +231,7 @@ namespace QuadRemesh.UI
       var checkBoxDeleteObjects = new CheckBox {Text = Localization.LocalizeString("Delete Input Objects", 20)}
         .BindDataContext((CheckBox c) => c.Checked, (QuadRemesherViewModel m) => m.DeleteInputObjects);
 
-      var checkBoxSubDCurves = new CheckBox {Text = Localization.LocalizeString("SubD Creases", 40)}
+      var checkBoxSubDCreases = new CheckBox {Text = Localization.LocalizeString("SubD Creases", 40)}
         .BindDataContext((CheckBox c) => c.Checked, (QuadRemesherViewModel m) => m.SubDCrease)
         .BindDataContext((CheckBox c) => c.Enabled, (QuadRemesherViewModel m) => m.ConvertToSubD);
 
@@ -249,9 +249,9 @@ namespace QuadRemesh.UI
       layout.Styles.Add<Label>(null, l => { l.VerticalAlignment = VerticalAlignment.Center; });
       layout.Rows.Add(new TableRow(new TableCell(checkBoxHardEdges, false), new TableCell(checkBoxPreview, true)));
       layout.Rows.Add(new TableRow(new TableCell(checkBoxSubD, false), new TableCell(checkBoxHideObjects, true)));
-      layout.Rows.Add(new TableRow(new TableCell(checkBoxSubDCurves, false), new TableCell(checkBoxDeleteObjects, true)));
+      layout.Rows.Add(new TableRow(new TableCell(checkBoxSubDCreases, false), new TableCell(checkBoxDeleteObjects, true)));
       layout.Rows.Add(new TableRow(new TableCell(checkBoxSubDCorners, false), new TableCell(null, true)));
-      layout.Rows.Add(new TableRow(new TableCell(checkBoxSubDMesh, false), new TableCell(null, true)));
+      layout.Rows.Add(new TableRow(new TableCell(checkBoxInterpolateSubD, false), new TableCell(null, true)));
 
       return layout;
     }
