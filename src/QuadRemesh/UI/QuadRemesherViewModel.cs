@@ -822,12 +822,10 @@ namespace QuadRemesh.UI
                         var translation_v3d = Point3d.Subtract(mesh_bounding_box.Center, Point3d.Origin);
                         quad_mesh.Translate(translation_v3d);
                         input_mesh.Translate(translation_v3d);
-                        TranslateGuideCurves(translation_v3d);
                         if (xform.TryGetInverse(out var inverted_xform))
                         {
                             input_mesh.Transform(inverted_xform);
                             quad_mesh.Transform(inverted_xform);
-                            TransformGuideCurves(inverted_xform);
                         }
                     }
 
