@@ -453,12 +453,13 @@ namespace QuadRemesh.UI
                 foreach (var conduit in m_display_conduits)
                 {
                     // create a new object
-                    var attributes = SelectedObjects.First(c => c.Id == conduit.Id).Attributes.Duplicate();
+                    var input_object = SelectedObjects.First(c => c.Id == conduit.Id);
+                    var attributes = input_object.Attributes.Duplicate();
                     attributes?.RemoveFromAllGroups();
 
                     if (attributes != null)
                     {
-                        if (SelectedObjects.First(c => c.Id == conduit.Id).ReferenceModelSerialNumber != 0)
+                        if (input_object.ReferenceModelSerialNumber != 0)
                         {
                             attributes.LayerIndex = Document.Layers.CurrentLayerIndex;
                         }
